@@ -295,7 +295,7 @@ public class fireb : MonoBehaviour
     }
     //обработчик кнопки
     public void CloseConnectError() {
-        
+        connect_error_window.SetActive(false);
     }
 
     IEnumerator IconsSplash() {
@@ -315,6 +315,8 @@ public class fireb : MonoBehaviour
 
     void GetIcoReady(Firebase sender, DataSnapshot snapshot)
     {
+        ico_child.OnGetSuccess -= GetIcoReady;
+        ico_child.OnGetFailed -= GetIcosError;
         Dictionary<string, object> iconData = snapshot.Value<Dictionary<string, object>>();
         Texture2D ico_load = new Texture2D(1, 1, TextureFormat.RGBA32, false);
         if (snapshot.RawJson.ToString() != "null")
@@ -351,8 +353,6 @@ public class fireb : MonoBehaviour
             ico_index = 0;
             CheckButtons();
         }
-        ico_child.OnGetSuccess -= GetIcoReady;
-        ico_child.OnGetFailed -= GetIcosError;
     }
 
     void GetIcosError(Firebase sender, FirebaseError err)

@@ -669,8 +669,8 @@ public class fireb : MonoBehaviour
                 {
                     temp_rate_text.text = temp_rate_int.ToString();
                 }
-                rate_child.OnUpdateSuccess += RateUpdated;
-                rate_child.OnUpdateFailed += RateError;
+                rate_child.OnSetSuccess += RateUpdated;
+                rate_child.OnSetFailed += RateError;
             }
             else
             {
@@ -702,8 +702,8 @@ public class fireb : MonoBehaviour
                     }
                 }
 
-                rate_child.OnUpdateSuccess += RateUpdated;
-                rate_child.OnUpdateFailed += RateError;
+                rate_child.OnSetSuccess += RateUpdated;
+                rate_child.OnSetFailed += RateError;
                 rate_child.SetValue(rate_i);
             }
             else {
@@ -720,8 +720,8 @@ public class fireb : MonoBehaviour
         {
             temp_rate_text.text = temp_rate_int.ToString();
         }
-        rate_child.OnUpdateSuccess -= RateUpdated;
-        rate_child.OnUpdateFailed -= RateError;
+        rate_child.OnSetSuccess -= RateUpdated;
+        rate_child.OnSetFailed -= RateError;
     }
 
     void RateError(Firebase sender, FirebaseError err)
@@ -729,8 +729,8 @@ public class fireb : MonoBehaviour
         connect_error_window.SetActive(true);
         users_mechs_gui.SetActive(false);
         loading_splash.SetActive(false);
-        rate_child.OnUpdateSuccess -= RateUpdated;
-        rate_child.OnUpdateFailed -= RateError;
+        rate_child.OnSetSuccess -= RateUpdated;
+        rate_child.OnSetFailed -= RateError;
     }
 
     // close already rate splash
@@ -750,7 +750,7 @@ public class fireb : MonoBehaviour
         } else
         {
             long temp = Convert.ToInt64(PlayerPrefs.GetString("LastTime"));
-            last_time = DateTime.FromBinary(temp);
+            last_time = DateTime.FromBinary(temp).ToLocalTime();
             if (last_time.Year < dtime.Year)
             {
                 can_rate = true;

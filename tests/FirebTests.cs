@@ -13,6 +13,7 @@ using Xunit;
 public class FirebTests : IDisposable
 {
     readonly string dir = Directory.CreateTempSubdirectory("fireb").FullName;
+    readonly string zone = Environment.GetEnvironmentVariable("TZ");
 
     public FirebTests()
     {
@@ -24,6 +25,8 @@ public class FirebTests : IDisposable
     {
         EngineLoop.Quit();
         Directory.Delete(dir, true);
+        Environment.SetEnvironmentVariable("TZ", zone);
+        TimeZoneInfo.ClearCachedData();
     }
 
     string DbFile => Path.Combine(dir, "YOUR_FIREBASE_PROJECT_ID.firebaseio.com.json");
@@ -199,6 +202,16 @@ public class FirebTests : IDisposable
         scene.Send("RatingMinus", "m0");
         Assert.False(scene.Shown("aready_rate"));
         Assert.Equal(-1, (long)Db()["Names"]["m0"]["rating"]);
+
+        // the day is the player's own: west of UTC, a rating late yesterday is on today's UTC date
+        Environment.SetEnvironmentVariable("TZ", "Pacific/Honolulu");
+        TimeZoneInfo.ClearCachedData();
+        PlayerPrefs.SetString("LastTime", DateTime.Today.AddHours(-1).ToUniversalTime().ToBinary().ToString());
+        EngineLoop.Quit();
+        scene = new Scene();
+        scene.Send("GetMechs");
+        scene.Send("RatingPluse", "m0");
+        Assert.False(scene.Shown("aready_rate"));
     }
 
     [Fact]

@@ -20,8 +20,11 @@ namespace SimpleFirebaseUnity
         readonly string host;
         readonly string path;
 
-        public event Action<Firebase, DataSnapshot> OnGetSuccess, OnSetSuccess, OnUpdateSuccess, OnPushSuccess;
-        public event Action<Firebase, FirebaseError> OnGetFailed, OnSetFailed, OnUpdateFailed, OnPushFailed;
+        public event Action<Firebase, DataSnapshot> OnGetSuccess, OnSetSuccess;
+        public event Action<Firebase, FirebaseError> OnGetFailed, OnSetFailed;
+        // the game hooks these on the root; it sends no update or push, so nothing raises them
+        public event Action<Firebase, DataSnapshot> OnUpdateSuccess, OnPushSuccess;
+        public event Action<Firebase, FirebaseError> OnUpdateFailed, OnPushFailed;
 
         Firebase(string host, string path)
         {
@@ -36,16 +39,14 @@ namespace SimpleFirebaseUnity
 
         public Firebase Child(string childPath, bool isNew) => Child(childPath);
 
-        // writes the value; raises OnUpdateSuccess or OnUpdateFailed
-        public void SetValue(object value) => new FirebaseQueue().Add(() => Set(value, true));
+        // writes the value; raises OnSetSuccess or OnSetFailed
+        public void SetValue(object value) => new FirebaseQueue().Add(() => Set(value));
 
         internal void Get(FirebaseParam param) =>
             Request(() => param.Apply(Find(Load())), s => OnGetSuccess?.Invoke(this, s), e => OnGetFailed?.Invoke(this, e));
 
-        internal void Set(object value, bool update) =>
-            Request(() => Write(value),
-                s => (update ? OnUpdateSuccess : OnSetSuccess)?.Invoke(this, s),
-                e => (update ? OnUpdateFailed : OnSetFailed)?.Invoke(this, e));
+        internal void Set(object value) =>
+            Request(() => Write(value), s => OnSetSuccess?.Invoke(this, s), e => OnSetFailed?.Invoke(this, e));
 
         internal void Delete() => Request(() => Write(null), s => { }, e => { });
 
@@ -105,7 +106,7 @@ namespace SimpleFirebaseUnity
 
         public void AddQueueGet(Firebase node, FirebaseParam param = null) => Add(() => node.Get(param ?? FirebaseParam.Empty));
 
-        public void AddQueueSet(Firebase node, object value) => Add(() => node.Set(value, false));
+        public void AddQueueSet(Firebase node, object value) => Add(() => node.Set(value));
 
         public void AddQueueDelete(Firebase node, FirebaseParam param) => Add(node.Delete);
 

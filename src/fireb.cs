@@ -230,7 +230,7 @@ public class fireb : MonoBehaviour
 
     void CheckBanOk(Firebase sender, DataSnapshot snap) {
         loading_splash.SetActive(false);
-        if (snap.RawJson.ToString() == "null") {
+        if (snap.RawJson == "null") {
             cam.SendMessage("BanControl", true, SendMessageOptions.RequireReceiver);
         } else {
             cam.SendMessage("BanControl", false, SendMessageOptions.RequireReceiver);
@@ -319,21 +319,21 @@ public class fireb : MonoBehaviour
         ico_child.OnGetFailed -= GetIcosError;
         Dictionary<string, object> iconData = snapshot.Value<Dictionary<string, object>>();
         Texture2D ico_load = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-        if (snapshot.RawJson.ToString() != "null")
+        if (snapshot.RawJson != "null")
         {
             try
             {
                 ico_load.LoadImage(Convert.FromBase64String(iconData["ico"].ToString()));
             }
-            catch (OverflowException ex)
+            catch (OverflowException)
             {
                 ico_load = tr_err;
             }
-            catch (FormatException ex)
+            catch (FormatException)
             {
                 ico_load = tr_err;
             }
-            catch (InvalidCastException ex)
+            catch (InvalidCastException)
             {
                 ico_load = tr_err;
             }
@@ -391,7 +391,7 @@ public class fireb : MonoBehaviour
             if (i < max_page_index)
             {
                 Dictionary<string, object> temp = apparats_names[names[i]] as Dictionary<string, object>;
-                GameObject btn = Instantiate(user_button) as GameObject;
+                GameObject btn = Instantiate(user_button);
                 btn.transform.SetParent(users_mechs_gui.transform.Find("scroll/buttons"));
                 btn.transform.localScale = new Vector3(1, 1, 1);
                 Text apparat_name = btn.transform.Find("name").GetComponent<Text>();
@@ -630,7 +630,7 @@ public class fireb : MonoBehaviour
         try {
             temp_bytes = Convert.FromBase64String(temp_data["data"].ToString());
         }
-        catch (ArgumentNullException ex) {
+        catch (ArgumentNullException) {
             print("data error");
         }
 
@@ -812,7 +812,7 @@ public class fireb : MonoBehaviour
 
     void CheckOk(Firebase sender, DataSnapshot snap)
     {
-        if (snap.RawJson.ToString() == "null")
+        if (snap.RawJson == "null")
         {
             SendMech();
         }

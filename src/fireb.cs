@@ -500,14 +500,12 @@ public class fireb : MonoBehaviour
     void SortMechsByRating() {
         if (state == "main")
         {
-            Dictionary<string, object> temp_dict = apparats_names;
-            List<string> localNames = names;
-            for (int x = 0; x < localNames.Count; x++)
+            for (int x = 0; x < names.Count; x++)
             {
-                for (int var = 0; var < localNames.Count - x - 1; var++)
+                for (int var = 0; var < names.Count - x - 1; var++)
                 {
-                    Dictionary<string, object> temp_d1 = temp_dict[localNames[var]] as Dictionary<string, object>;
-                    Dictionary<string, object> temp_d2 = temp_dict[localNames[var + 1]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d1 = apparats_names[names[var]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d2 = apparats_names[names[var + 1]] as Dictionary<string, object>;
                     if (!temp_d1.ContainsKey("rating"))
                     {
                         temp_d1.Add("rating", 0);
@@ -518,9 +516,9 @@ public class fireb : MonoBehaviour
                     }
                     if (Convert.ToInt32(temp_d1["rating"]) < Convert.ToInt32(temp_d2["rating"]))
                     {
-                        string temp = localNames[var];
-                        localNames[var] = localNames[var + 1];
-                        localNames[var + 1] = temp;
+                        string temp = names[var];
+                        names[var] = names[var + 1];
+                        names[var + 1] = temp;
                     }
                 }
             }
@@ -532,14 +530,12 @@ public class fireb : MonoBehaviour
     void SortMechsByDate() {
         if (state == "main")
         {
-            Dictionary<string, object> temp_dict = apparats_names;
-            List<string> localNames = names;
-            for (int x = 0; x < localNames.Count; x++)
+            for (int x = 0; x < names.Count; x++)
             {
-                for (int var = 0; var < localNames.Count - x - 1; var++)
+                for (int var = 0; var < names.Count - x - 1; var++)
                 {
-                    Dictionary<string, object> temp_d1 = temp_dict[localNames[var]] as Dictionary<string, object>;
-                    Dictionary<string, object> temp_d2 = temp_dict[localNames[var + 1]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d1 = apparats_names[names[var]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d2 = apparats_names[names[var + 1]] as Dictionary<string, object>;
                     long temp_l1 = 0;
                     if (temp_d1.ContainsKey("data_creation"))
                     {
@@ -570,14 +566,12 @@ public class fireb : MonoBehaviour
                     DateTime date2 = DateTime.FromBinary(temp_l2);
                     if (date1 < date2)
                     {
-                        string temp = localNames[var];
-                        localNames[var] = localNames[var + 1];
-                        localNames[var + 1] = temp;
+                        string temp = names[var];
+                        names[var] = names[var + 1];
+                        names[var + 1] = temp;
                     }
                 }
             }
-            temp_dict = null;
-            names = localNames;
             print(names.Count);
             page_index = 0;
             StartCoroutine("IconsSplash");
@@ -625,10 +619,9 @@ public class fireb : MonoBehaviour
         // выключаем само окно, очищаем
         users_mechs_gui.SetActive(false);
         ClearGUI();
-        Dictionary<string, object> temp_data = apparat_data;
         byte[] temp_bytes = new byte[0];
         try {
-            temp_bytes = Convert.FromBase64String(temp_data["data"].ToString());
+            temp_bytes = Convert.FromBase64String(apparat_data["data"].ToString());
         }
         catch (ArgumentNullException) {
             print("data error");

@@ -442,10 +442,10 @@ public class fireb : MonoBehaviour
         ico_index = 0;
         users_mechs_gui.SetActive(true);
         loading_splash.SetActive(false);
-        StartCoroutine("mov");
+        StartCoroutine("ScrollToTop");
     }
 
-    IEnumerator mov() {
+    IEnumerator ScrollToTop() {
         yield return new WaitForSeconds(0.1f);
         users_mechs_gui.transform.Find("scroll").GetComponent<ScrollRect>().normalizedPosition = new Vector2(0, 1);
     }
@@ -502,10 +502,10 @@ public class fireb : MonoBehaviour
         {
             for (int x = 0; x < names.Count; x++)
             {
-                for (int var = 0; var < names.Count - x - 1; var++)
+                for (int i = 0; i < names.Count - x - 1; i++)
                 {
-                    Dictionary<string, object> temp_d1 = apparats_names[names[var]] as Dictionary<string, object>;
-                    Dictionary<string, object> temp_d2 = apparats_names[names[var + 1]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d1 = apparats_names[names[i]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d2 = apparats_names[names[i + 1]] as Dictionary<string, object>;
                     if (!temp_d1.ContainsKey("rating"))
                     {
                         temp_d1.Add("rating", 0);
@@ -516,9 +516,9 @@ public class fireb : MonoBehaviour
                     }
                     if (Convert.ToInt32(temp_d1["rating"]) < Convert.ToInt32(temp_d2["rating"]))
                     {
-                        string temp = names[var];
-                        names[var] = names[var + 1];
-                        names[var + 1] = temp;
+                        string temp = names[i];
+                        names[i] = names[i + 1];
+                        names[i + 1] = temp;
                     }
                 }
             }
@@ -532,10 +532,10 @@ public class fireb : MonoBehaviour
         {
             for (int x = 0; x < names.Count; x++)
             {
-                for (int var = 0; var < names.Count - x - 1; var++)
+                for (int i = 0; i < names.Count - x - 1; i++)
                 {
-                    Dictionary<string, object> temp_d1 = apparats_names[names[var]] as Dictionary<string, object>;
-                    Dictionary<string, object> temp_d2 = apparats_names[names[var + 1]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d1 = apparats_names[names[i]] as Dictionary<string, object>;
+                    Dictionary<string, object> temp_d2 = apparats_names[names[i + 1]] as Dictionary<string, object>;
                     long temp_l1 = 0;
                     if (temp_d1.ContainsKey("data_creation"))
                     {
@@ -566,9 +566,9 @@ public class fireb : MonoBehaviour
                     DateTime date2 = DateTime.FromBinary(temp_l2);
                     if (date1 < date2)
                     {
-                        string temp = names[var];
-                        names[var] = names[var + 1];
-                        names[var + 1] = temp;
+                        string temp = names[i];
+                        names[i] = names[i + 1];
+                        names[i + 1] = temp;
                     }
                 }
             }
@@ -579,10 +579,10 @@ public class fireb : MonoBehaviour
     }
 
     // загружаем аппарат пользователя
-    void LoadApparat(string namea) {
+    void LoadApparat(string apparat_name) {
         if (state == "main")
         {
-            temp_apparat_name = namea;
+            temp_apparat_name = apparat_name;
             StartCoroutine("LoadAppSplash");
         }
     }

@@ -393,7 +393,7 @@ public class fireb : MonoBehaviour
                 Dictionary<string, object> temp = apparats_names[names[i]] as Dictionary<string, object>;
                 GameObject btn = Instantiate(user_button);
                 btn.transform.SetParent(users_mechs_gui.transform.Find("scroll/buttons"));
-                btn.transform.localScale = new Vector3(1, 1, 1);
+                btn.transform.localScale = Vector3.one;
                 Text apparat_name = btn.transform.Find("name").GetComponent<Text>();
 
                 apparat_name.text = names[i];

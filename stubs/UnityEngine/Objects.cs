@@ -111,7 +111,7 @@ namespace UnityEngine
     {
         Transform parent;
         readonly List<Transform> children = new List<Transform>();
-        public Vector3 localScale = new Vector3(1, 1, 1);
+        public Vector3 localScale = Vector3.one;
 
         // "a/b/c", inactive children too
         public Transform Find(string path)
